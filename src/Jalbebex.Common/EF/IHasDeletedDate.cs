@@ -1,0 +1,9 @@
+using System;
+
+namespace Jalbebex.Common.EF
+{
+	public interface IHasDeletedDate
+	{
+		DateTime? DeletedDate { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace Jalbebex.Common.EF
+{
+	public interface IHasDeletedFlag
+	{
+		bool IsDeleted { get; set; }
+	}
+}
