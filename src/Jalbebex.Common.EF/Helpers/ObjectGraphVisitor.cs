@@ -80,7 +80,7 @@ namespace Jalbebex.Common.EF.Helpers
                     var val = prop.GetValue(obj);
                     if (val == null)
                         continue;
-                    if (_alreadyChecked.Contains(obj))
+                    if (_alreadyChecked.Contains(val))
                         continue;
 
                     VisitInternal<T>(obj, val, callback, $"{path}.{prop.Name}");
