@@ -32,14 +32,14 @@ namespace Jalbebex.Common.Tests
 
     public class GraphHelperTests
     {
-        // root -> Ref a, Children [b, c]; a.Ref -> root (a cycle); c.Ref -> d
+        // root -> Ref a, Children [b, c]; a.Ref -> root (a cycle); d is reached twice, by b.Ref and c.Children
         private static Node BuildGraph(out Node a, out Node b, out Node c, out Node d)
         {
             var root = new Node { Id = 1 };
             a = new Node { Id = 2, Ref = root };
-            b = new Node { Id = 3 };
             d = new Node { Id = 5 };
-            c = new Node { Id = 4, Ref = d };
+            b = new Node { Id = 3, Ref = d };
+            c = new Node { Id = 4, Children = { d } };
             root.Ref = a;
             root.Children.AddRange(new[] { b, c });
             return root;
@@ -57,13 +57,13 @@ namespace Jalbebex.Common.Tests
                 Tuple.Create("ROOT", (IEntity)root, (object)null),
                 Tuple.Create("ROOT.Ref", (IEntity)a, (object)root),
                 Tuple.Create("ROOT.Children[0]", (IEntity)b, (object)root),
+                Tuple.Create("ROOT.Children[0].Ref", (IEntity)d, (object)b),
                 Tuple.Create("ROOT.Children[1]", (IEntity)c, (object)root),
-                Tuple.Create("ROOT.Children[1].Ref", (IEntity)d, (object)c),
             }, seen);
 
             var fromList = new List<string>();
             new EntityGraphVisitor(new List<Node> { b, c }).Visit<IEntity>((path, e, parent) => fromList.Add(path));
-            Assert.Equal(new[] { "ROOT[0]", "ROOT[1]", "ROOT[1].Ref" }, fromList);
+            Assert.Equal(new[] { "ROOT[0]", "ROOT[0].Ref", "ROOT[1]" }, fromList);
         }
 
         [Fact]
@@ -77,7 +77,7 @@ namespace Jalbebex.Common.Tests
 
             var withParents = root.EnumerateGraphWithParents<IEntity, Node>().ToList();
             Assert.Equal(all, withParents.Select(p => p.Value).Distinct().OrderBy(n => n.Id));
-            Assert.Contains(withParents, p => p.Value == d && p.Key == c);
+            Assert.Contains(withParents, p => p.Value == d && p.Key == b);
             Assert.Contains(withParents, p => p.Value == root && p.Key == null);
         }
 
@@ -85,19 +85,17 @@ namespace Jalbebex.Common.Tests
         public void AnalyzeObjectGraphForDuplicates_ThrowsForTwoInstancesOfOneEntity()
         {
             var root = BuildGraph(out var a, out var b, out var c, out var d);
-            var copyOfD = new Node { Id = 5 };
-            root.Children.Add(copyOfD);
+            c.Ref = new Node { Id = 5 };
 
             var ex = Assert.Throws<ApplicationException>(() => GrafDuplicateAnalyzer.AnalyzeObjectGraphForDuplicates(new[] { root }));
+            Assert.Contains("ROOT[0].Children[0].Ref", ex.Message);
             Assert.Contains("ROOT[0].Children[1].Ref", ex.Message);
-            Assert.Contains("ROOT[0].Children[2]", ex.Message);
         }
 
         [Fact]
         public void AnalyzeObjectGraphForDuplicates_AcceptsSharedInstanceAndNewEntitiesWithOwnTempId()
         {
             var root = BuildGraph(out var a, out var b, out var c, out var d);
-            root.Children.Add(d);
             root.Children.Add(new Node { TempId = Guid.NewGuid() });
             root.Children.Add(new Node { TempId = Guid.NewGuid() });
 
