@@ -78,10 +78,10 @@ namespace Jalbebex.Common.Tests
 
         private Dictionary<string, object> Row(string table, long id)
         {
-            return Query($"SELECT * FROM \"{table}\" WHERE \"Id\" = {id}");
+            return Sql($"SELECT * FROM \"{table}\" WHERE \"Id\" = {id}");
         }
 
-        private Dictionary<string, object> Query(string sql)
+        private Dictionary<string, object> Sql(string sql)
         {
             using (var connection = new SqliteConnection("Data Source=" + _file))
             using (var command = connection.CreateCommand())
@@ -129,7 +129,7 @@ namespace Jalbebex.Common.Tests
         {
             var customer = Load(SaveNewCustomer().Id);
             // changed elsewhere: a save that writes only its changed columns keeps it
-            Query($"UPDATE \"Customers\" SET \"Address_Street\" = 'Elsewhere' WHERE \"Id\" = {customer.Id}");
+            Sql($"UPDATE \"Customers\" SET \"Address_Street\" = 'Elsewhere' WHERE \"Id\" = {customer.Id}");
             Thread.CurrentPrincipal = new ExamplePrincipal(8, "editor");
 
             var unchanged = Save(customer);
@@ -151,7 +151,7 @@ namespace Jalbebex.Common.Tests
         public void PrepareForSave_UpdatesWholeEntityWithoutOriginalValues()
         {
             var saved = SaveNewCustomer();
-            Query($"UPDATE \"Customers\" SET \"Address_Street\" = 'Elsewhere' WHERE \"Id\" = {saved.Id}");
+            Sql($"UPDATE \"Customers\" SET \"Address_Street\" = 'Elsewhere' WHERE \"Id\" = {saved.Id}");
             var customer = new Customer { Id = saved.Id, Name = "Ada", Address = new Address { City = "London", Street = "Baker Street" } };
 
             Assert.Equal(new object[] { customer }, Save(customer).ModifiedObjects);
@@ -171,7 +171,7 @@ namespace Jalbebex.Common.Tests
             Assert.Empty(saving.AddedObjects);
             Assert.Equal(new object[] { order }, saving.DeletedObjects);
             Assert.Null(Row("Orders", order.Id));
-            Assert.Equal(1L, Query("SELECT COUNT(*) AS n FROM \"Orders\"")["n"]);
+            Assert.Equal(1L, Sql("SELECT COUNT(*) AS n FROM \"Orders\"")["n"]);
             Assert.NotEqual(DBNull.Value, Row("Customers", customer.Id)["DeletedDate"]);
         }
 
