@@ -79,7 +79,7 @@ namespace Jalbebex.Common.EF
             var stateEntries  = ((IObjectContextAdapter)this).ObjectContext.ObjectStateManager.GetObjectStateEntries(EntityState.Added).ToList();
             foreach (var stateEntry in stateEntries)
             {
-                var entity = stateEntry.Entity as IEntity<long>;
+                var entity = stateEntry.Entity as IEntity<TKeyType>;
                 if (entity != null && !entity.IsNew)
                 {
                     try

@@ -34,6 +34,30 @@ namespace Jalbebex.Common.Tests
         public DbSet<Note> Notes { get; set; }
     }
 
+    // a stateful entity keyed by int, in a context of its own
+    public class Tag : IEntity<int>, IStatefulEntity
+    {
+        public int Id { get; set; }
+        [NotMapped]
+        public Guid? TempId { get; set; }
+        public bool IsNew { get { return Id == 0; } }
+        public string Name { get; set; }
+        [NotMapped]
+        public Dictionary<string, object> OriginalValues { get; set; }
+        [NotMapped]
+        public bool IsDeleted { get; set; }
+        public bool EqualsById(IEntity<int> entity) { return entity != null && entity.Id == Id; }
+        public IEntity<int> Clone() { return (IEntity<int>)MemberwiseClone(); }
+    }
+
+    [DbConfigurationType(typeof(SqliteEF6Configuration))]
+    public class TagContext : MatureDbContext<int>
+    {
+        static TagContext() { Database.SetInitializer<TagContext>(null); }
+        public TagContext() : base(new SqliteConnection("Data Source=:memory:"), true) { }
+        public DbSet<Tag> Tags { get; set; }
+    }
+
     public class MatureDbContextTests : IDisposable
     {
         private readonly string _file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
@@ -242,6 +266,18 @@ namespace Jalbebex.Common.Tests
             using (var context = new NoteContext())
             {
                 Assert.Throws<ArgumentException>(() => context.PrepareForSave(new[] { new Note { Id = 1 } }));
+            }
+        }
+
+        [Fact]
+        public void AttachGraph_TracksLoadedEntitiesOfAnyKeyTypeAsExisting()
+        {
+            var tag = new Tag { Id = 1, Name = "red", OriginalValues = new Dictionary<string, object> { { "Id", 1 }, { "Name", "blue" } } };
+            using (var context = new TagContext())
+            {
+                context.PrepareForSave(new[] { tag });
+                Assert.Equal(EntityState.Modified, context.Entry(tag).State);
+                Assert.Equal(new[] { "Name" }, new[] { "Id", "Name" }.Where(p => context.Entry(tag).Property(p).IsModified));
             }
         }
 
