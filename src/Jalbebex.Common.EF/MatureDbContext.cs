@@ -236,10 +236,10 @@ namespace Jalbebex.Common.EF
             }
             else
             {
-                var areEquals = !EntityValueEquals((storedValue), (currentValue));
-                propertyEntry.IsModified = areEquals;
+                var isModified = !EntityValueEquals(storedValue, currentValue);
+                propertyEntry.IsModified = isModified;
 
-                if (areEquals)
+                if (isModified)
                 {
                     UpdateOriginalValue(propertyEntry, storedValue, propName);
                 }
@@ -249,8 +249,6 @@ namespace Jalbebex.Common.EF
         private void UpdateModifiedDates(IEnumerable<DbEntityEntry<IEntity<TKeyType>>> processedEntries)
         {
             var actionTime = DateTime.Now;
-            
-            int count = 0;
 
             foreach (var entry in processedEntries.Where(e => (e.State == EntityState.Modified || e.State == EntityState.Added)))
             {
@@ -299,7 +297,6 @@ namespace Jalbebex.Common.EF
                         }
                     }
                 }
-                ++count;
             }
         }
 
@@ -337,7 +334,7 @@ namespace Jalbebex.Common.EF
 
 
         /// <summary>
-        /// Обработчик создания сущностей из запросов Linq (для maturedbcontext)
+        /// Обработчик создания сущностей из запросов Linq
         /// </summary>
         protected void ObjectContextOnObjectMaterialized(object sender, ObjectMaterializedEventArgs objectMaterializedEventArgs)
         {
@@ -351,8 +348,7 @@ namespace Jalbebex.Common.EF
                 // получили объект из базы -> фиксируем его исходные значения
                 if (entry.State != EntityState.Detached)
                 {
-                    var realEntry = entry.OriginalValues;
-                    entity.OriginalValues = BuildOriginalValues(realEntry);
+                    entity.OriginalValues = BuildOriginalValues(entry.OriginalValues);
                 }
             }
         }
@@ -375,7 +371,7 @@ namespace Jalbebex.Common.EF
        
 
         /// <summary>
-        /// build original values snapshoot as dictionary
+        /// build original values snapshot as dictionary
         /// </summary>
         /// <param name="entity"></param>
         /// <param name="currentValues"></param>
