@@ -34,7 +34,7 @@ namespace Jalbebex.Common.EF.Helpers
                         paths = new List<Tuple<string, IEntity>>();
                         entities[key] = paths;
                     }
-                    paths.Add(new Tuple<string, IEntity>(path, (IEntity)entity));
+                    paths.Add(new Tuple<string, IEntity>(path, entity));
                 });
 
             //ищем дубликаты
@@ -65,9 +65,6 @@ namespace Jalbebex.Common.EF.Helpers
             // если дело не в этом, выходим.
             var regex = new Regex("Saving or accepting changes failed because more than one entity of type '(?<type>.*)' have the same primary key value");
             var match = regex.Match(ex.Message);
-
-            if (!match.Success)
-                return;
 
             if (match.Success)
             {
